@@ -15,6 +15,11 @@ public sealed record ZgloszenieWidzetu(Guid Id, int? Numer, string Temat, string
 
 public sealed record ZgloszeniaWidzetu(int Moje, int BezOpiekuna, List<ZgloszenieWidzetu> Pozycje);
 
+public sealed record ListWidzetu(Guid Id, string Temat, string Nadawca);
+
+/// <summary>Liczba nieprzeczytanych wiadomości i ostatnie z nich.</summary>
+public sealed record PocztaWidzetu(int Nieprzeczytane, List<ListWidzetu> Pozycje);
+
 /// <summary>Dane wszystkich kafelków widżetu.</summary>
 public sealed record DaneWidzetow(
     int Wersja,

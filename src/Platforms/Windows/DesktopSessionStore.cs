@@ -2,6 +2,12 @@ using System.Text.Json;
 
 namespace ObdeTro.Mobile.Platforms.Windows;
 
+internal sealed record SavedTab(string Address, string Title);
+/// <summary>The older single-window file, still read by Load.</summary>
+internal sealed record SavedTabs(List<SavedTab> Tabs, int Selected);
+/// <summary>Window bounds in screen pixels.</summary>
+internal sealed record SavedDesktopPlacement(int Left, int Top, int Right, int Bottom);
+
 /// <summary>Persists desktop tabs and multiple independent browser windows.</summary>
 internal sealed record SavedDesktopWindow(
 	List<SavedTab> Tabs, int Selected, SavedDesktopPlacement? Placement = null);

@@ -6,6 +6,16 @@ using System.IO;
 using System.ComponentModel;
 
 namespace ObdeTro.Mobile.Platforms.Windows;
+
+/// <summary>Zapisany stan aktualizacji: oczekujący instalator, porzucona wersja i próby instalacji.</summary>
+internal sealed record DesktopUpdateState(
+    string? PendingVersion = null,
+    string? PendingSha256 = null,
+    string? AbandonedVersion = null,
+    string? AttemptVersion = null,
+    int AttemptCount = 0,
+    DateTimeOffset? LastAttempt = null);
+
 /// <summary>
 /// Pobiera, weryfikuje i uruchamia oficjalny instalator desktopu.
 /// SHA-256, podpis Authenticode i oczekiwana wersja muszą wszystkie się zgadzać.
@@ -155,7 +165,7 @@ sealed class DesktopUpdater
         }
     }
 
-    internal async Task<DesktopUpdateOutcome> PrepareAsync(
+    internal async Task<DesktopUpdateOutcome> DownloadTrustedAsync(
         DesktopRelease release, string runningVersion, CancellationToken cancellationToken)
     {
         // When the offered release is not newer, leftover pending state for a version no newer
@@ -456,7 +466,7 @@ sealed class DesktopUpdater
             if (verified is null)
             {
                 // Failed verification drops the pending version without marking it abandoned, so a
-                // later PrepareAsync may download it again.
+                // later DownloadTrustedAsync may download it again.
                 SaveState(state with { PendingVersion = null, PendingSha256 = null });
                 Clean(null);
                 return false;
