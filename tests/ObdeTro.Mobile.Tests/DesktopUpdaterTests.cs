@@ -15,6 +15,12 @@ public class DesktopUpdaterTests : TemporaryFolder
         public override DateTimeOffset GetUtcNow() => Now;
     }
 
+    /// <summary>Stays readable after the response is disposed, so the test can see what was read.</summary>
+    sealed class KeptStream() : MemoryStream([1, 2, 3])
+    {
+        protected override void Dispose(bool disposing) { }
+    }
+
     DesktopUpdater Updater(HttpMessageHandler? server = null) =>
         new(server is null ? null : new HttpClient(server), Folder, new Clock());
 
@@ -94,13 +100,15 @@ public class DesktopUpdaterTests : TemporaryFolder
     [Fact]
     public async Task InstallerOverTheSizeLimitIsNotDownloaded()
     {
-        var content = new ByteArrayContent([1, 2, 3]);
+        var body = new KeptStream();
+        var content = new StreamContent(body);
         content.Headers.ContentLength = DesktopUpdater.MaximumInstallerBytes + 1;
         var server = new Server(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = content });
 
         var outcome = await Updater(server).DownloadTrustedAsync(DesktopReleaseClientTests.Release, "1.0", CancellationToken.None);
 
         Assert.Equal(DesktopUpdateOutcome.Failed, outcome);
+        Assert.Equal(0, body.Position);
         Assert.Equal(["stan.json"], Directory.EnumerateFiles(Folder).Select(Path.GetFileName));
     }
 
