@@ -343,8 +343,8 @@ internal sealed class DesktopTabs : IDisposable
         // Only trusted, non-authentication addresses are restored, at most MaximumTabs of them.
         // Because this filter can shift positions, the saved index is clamped.
         var tabsToOpen = stored.Tabs
-            .Where(t => DesktopPage.IsTrustedOrigin(t.Address) &&
-                !DesktopPage.IsAuthenticationBoundary(t.Address))
+            .Where(t => DesktopLinkRules.IsTrustedOrigin(t.Address) &&
+                !DesktopLinkRules.IsAuthenticationBoundary(t.Address))
             .Take(MaximumTabs)
             .ToList();
         var pendingAddress = pendingStartAddress;
