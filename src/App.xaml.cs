@@ -1,3 +1,5 @@
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
 using ObdeTro.Mobile.Platforms.Windows;
 
 namespace ObdeTro.Mobile;

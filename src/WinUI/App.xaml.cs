@@ -1,4 +1,5 @@
 using ObdeTro.Mobile.Platforms.Windows;
+using Microsoft.Maui;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 

@@ -440,7 +440,7 @@ internal sealed class DesktopTabs : IDisposable
         try
         {
             await webView.EnsureCoreWebView2Async(
-                environment ??= CreateEnvironmentAsync());
+                await (environment ??= CreateEnvironmentAsync()));
             // The tab may be closed or the strip disposed during the await; prepare then never
             // runs.
             if (tab.Closed || disposed) return;
