@@ -19,4 +19,13 @@ public class DesktopLinkRulesTests
         Assert.Equal(boundary, DesktopLinkRules.IsAuthenticationBoundary(address));
         Assert.Equal(trusted && !boundary, DesktopSessionStore.CanMove(address));
     }
+
+    [Theory]
+    [InlineData("https://evil.example/x", false, "Browser")]
+    [InlineData("mailto:a@b.pl", true, "Browser")]
+    [InlineData("https://portal.example/tasks/1", false, "Tab")]
+    [InlineData("https://portal.example/tasks/1", true, "Window")]
+    [InlineData("about:blank", true, null)]
+    public void NewWindowRequestsGoToTheBrowserATabOrAWindow(string address, bool asksForSize, string? target) =>
+        Assert.Equal(target, DesktopLinkRules.NewWindowTarget(address, asksForSize)?.ToString());
 }

@@ -19,4 +19,13 @@ internal static class DesktopLinkRules
         Uri.TryCreate(address, UriKind.Absolute, out var uri) &&
         DeepLink.ProtocolLinkBlockedPrefixes.Any(prefix =>
             uri.AbsolutePath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// An outside address goes to the system browser, a portal popup that asks for a size to its
+    /// own window, any other portal address to a tab; null leaves the request to WebView2.
+    /// </summary>
+    internal static DesktopNewWindowTarget? NewWindowTarget(string address, bool asksForSize) =>
+        LinkiObce.IsExternal(address) ? DesktopNewWindowTarget.Browser
+        : !AppConfig.IsServerUrl(address) ? null
+        : asksForSize ? DesktopNewWindowTarget.Window : DesktopNewWindowTarget.Tab;
 }

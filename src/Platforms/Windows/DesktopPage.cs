@@ -1,6 +1,8 @@
 using Microsoft.Maui.Controls;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
+using Grid = Microsoft.UI.Xaml.Controls.Grid;
+using StackPanel = Microsoft.UI.Xaml.Controls.StackPanel;
 using Microsoft.Web.WebView2.Core;
 using Windows.Graphics;
 
@@ -15,6 +17,8 @@ internal sealed class DesktopPage : ContentPage
     private readonly bool startHidden;
 
     internal DesktopTabs Tabs { get; }
+    /// <summary>The download bars, over the bottom of the tab area.</summary>
+    internal StackPanel Bars { get; } = DesktopDownloads.CreateBarHost();
     internal Microsoft.UI.Xaml.Window? Native { get; private set; }
 
     internal DesktopPage(SavedDesktopWindow saved, bool keepLastTab, bool startHidden,
@@ -23,6 +27,8 @@ internal sealed class DesktopPage : ContentPage
         Tabs = new DesktopTabs((tab, core) => prepare(this, tab, core), saved, keepLastTab);
         placement = saved.Placement;
         this.startHidden = startHidden;
+        Grid.SetRow(Bars, 1);
+        Tabs.Root.Children.Add(Bars);
         Content = new DesktopTabHost(Tabs);
     }
 
