@@ -63,7 +63,8 @@ internal static class DesktopWindows
 
     private static Window Create(SavedDesktopWindow saved, bool hidden)
     {
-        var page = new DesktopPage(saved, keepLastTab: windows.Items.Count == 0, hidden, PrepareAsync);
+        var keepLastTab = windows.Items.Count == 0;
+        var page = new DesktopPage(saved, keepLastTab, hidden, PrepareAsync);
         var window = new Window(page)
         {
             Title = "ObdeTro",
@@ -76,7 +77,8 @@ internal static class DesktopWindows
         // its constructor.
         window.Created += (_, _) => page.AttachWindow(window);
         page.Tabs.SaveRequested += Save;
-        page.Tabs.LastTabClosed += () => Application.Current?.CloseWindow(window);
+        // The first window keeps a fresh tab in place of its last one, so it stays open.
+        if (!keepLastTab) page.Tabs.LastTabClosed += () => Application.Current?.CloseWindow(window);
         page.Tabs.MoveRequested += (tab, _) =>
         {
             if (Open(new SavedDesktopWindow([new SavedTab(tab.Address, tab.Title ?? "")], 0)) is not null)
@@ -133,6 +135,7 @@ internal static class DesktopWindows
             PowiadomieniaWebViewBezSprzatania.Trzymaj(notification);
             if (Notify(notification.Title, notification.Body, () =>
                 {
+                    if (tab.Closed) return;
                     page.Show();
                     page.Tabs.Select(tab);
                     notification.ReportClicked();
