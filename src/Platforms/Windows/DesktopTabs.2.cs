@@ -49,7 +49,10 @@ internal sealed class DesktopTabs : IDisposable
             TabStripFooter = Footer(),
         };
         Microsoft.UI.Xaml.Controls.ToolTipService.SetToolTip(strip, null);
-        strip.AddTabButtonClick += (_, _) => Add(StartAddress, true);
+        strip.AddTabButtonClick += (_, _) =>
+        {
+            if (CanAdd) Add(StartAddress, true);
+        };
         strip.TabCloseRequested += (_, args) =>
         {
             if (args.Tab?.Tag is DesktopTab closing) Close(closing);
@@ -371,6 +374,14 @@ internal sealed class DesktopTabs : IDisposable
         }
         catch (Exception)
         {
+            // A failed start forgets a failed environment and drops the view and the cached load,
+            // so the next activation or navigation starts again with the pending address queued.
+            if (environment is { IsFaulted: true }) environment = null;
+            if (tab.Closed || disposed) return;
+            host.Children.Remove(view);
+            view.Close();
+            tab.View = null;
+            tab.Loading = null;
         }
     }
 

@@ -451,7 +451,14 @@ internal sealed class DesktopTabs : IDisposable
         }
         catch (Exception)
         {
-            // The content remains on its stable blank hosting surface.
+            // A failed start forgets a failed environment and drops the view and the cached load,
+            // so the next activation or navigation starts again with the pending address queued.
+            if (environment is { IsFaulted: true }) environment = null;
+            if (tab.Closed || disposed) return;
+            host.Children.Remove(webView);
+            webView.Close();
+            tab.View = null;
+            tab.Loading = null;
         }
     }
 
