@@ -205,7 +205,17 @@ internal sealed class DesktopSettings : IDisposable
                 status.Text = "Nie udało się zapisać ustawień. Spróbuj ponownie.";
             }
         };
-        check.Click += async (_, _) => await CheckAsync(true);
+        check.Click += async (_, _) =>
+        {
+            try
+            {
+                await CheckAsync(true);
+            }
+            catch (OperationCanceledException)
+            {
+                // Dispose cancelled the pending check; nothing is left to show.
+            }
+        };
         restart.Click += (_, _) => restartForUpdate();
         download.Click += async (_, _) =>
         {
