@@ -71,30 +71,30 @@ public sealed record PaczkaUdostepnienia(
     {
         // Backslashes become slashes so Windows and Unix paths both lose everything up to the last
         // separator.
-        var koncowaCzES = (nazwa ?? "").Replace('\\', '/');
-        var ostatni = koncowaCzES.LastIndexOf('/');
+        var koncowaCzesc = (nazwa ?? "").Replace('\\', '/');
+        var ostatni = koncowaCzesc.LastIndexOf('/');
         if (ostatni >= 0)
         {
-            koncowaCzES = koncowaCzES[(ostatni + 1)..];
+            koncowaCzesc = koncowaCzesc[(ostatni + 1)..];
         }
-        koncowaCzES = new string(koncowaCzES.Where(c => !char.IsControl(c) && c is not '"' and not '*' and not ':'
+        koncowaCzesc = new string(koncowaCzesc.Where(c => !char.IsControl(c) && c is not '"' and not '*' and not ':'
             and not '<' and not '>' and not '?' and not '|').ToArray()).Trim().Trim('.');
-        if (koncowaCzES.Length == 0)
+        if (koncowaCzesc.Length == 0)
         {
-            koncowaCzES = zapasowa;
+            koncowaCzesc = zapasowa;
         }
-        if (koncowaCzES.Length > 120)
+        if (koncowaCzesc.Length > 120)
         {
             // An extension longer than 10 characters is not kept; otherwise a 130-character name
             // ending ".pdf" keeps its first 116 characters plus ".pdf".
-            var rozszerzenie = Path.GetExtension(koncowaCzES);
+            var rozszerzenie = Path.GetExtension(koncowaCzesc);
             if (rozszerzenie.Length > 10)
             {
                 rozszerzenie = "";
             }
-            koncowaCzES = koncowaCzES[..(120 - rozszerzenie.Length)] + rozszerzenie;
+            koncowaCzesc = koncowaCzesc[..(120 - rozszerzenie.Length)] + rozszerzenie;
         }
-        return koncowaCzES;
+        return koncowaCzesc;
     }
 
     /// <summary>Wolno czytać tylko URI <c>content</c> spoza własnego pakietu.</summary>

@@ -125,7 +125,7 @@ internal static class DesktopAuthenticode
     /// </summary>
     internal static bool IsPublisher(X500DistinguishedName subject)
     {
-        bool organization = false, product = false;
+        bool organization = false, commonName = false;
         // Any multi-valued part rejects the subject outright rather than having a second value
         // slip past the single-element read.
         foreach (var item in subject.EnumerateRelativeDistinguishedNames(reversed: true))
@@ -136,9 +136,9 @@ internal static class DesktopAuthenticode
             // A repeated organisation or common name is accepted only if it carries the same exact
             // value.
             if (item.GetSingleElementValue() != "WelviRo Sp. z o. o.") return false;
-            if (type == "2.5.4.10") organization = true; else product = true;
+            if (type == "2.5.4.10") organization = true; else commonName = true;
         }
-        return organization && product;
+        return organization && commonName;
     }
 
     /// <summary>

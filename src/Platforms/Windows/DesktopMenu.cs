@@ -45,7 +45,7 @@ internal static class DesktopMenuTree
             if (node.Kind == DesktopMenuKind.Submenu && children.Count == 0)
                 continue;
 
-            var nonReactingMenuItem = node;
+            var shownNode = node;
             var (visibleLabel, _) = ReadLabel(node.Label);
             if (!HasVisibleText(visibleLabel))
             {
@@ -53,7 +53,7 @@ internal static class DesktopMenuTree
                 // a fixed fallback label.
                 if (node.Kind != DesktopMenuKind.Submenu)
                     continue;
-                nonReactingMenuItem = node with { Label = "Więcej opcji" };
+                shownNode = node with { Label = "Więcej opcji" };
             }
 
             // The pending separator is emitted only before a real item, so trailing separators
@@ -64,7 +64,7 @@ internal static class DesktopMenuTree
                 pendingSeparator = null;
             }
 
-            rendered.Add(render(nonReactingMenuItem, children));
+            rendered.Add(render(shownNode, children));
         }
 
         return rendered;

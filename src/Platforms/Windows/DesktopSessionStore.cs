@@ -26,8 +26,8 @@ internal sealed class DesktopSessionStore(string path)
 	{
 		try
 		{
-			var size = new FileInfo(filePath);
-			if (size is { Exists: true, Length: <= 1_048_576 })
+			var info = new FileInfo(filePath);
+			if (info is { Exists: true, Length: <= 1_048_576 })
 			{
 				var text = File.ReadAllText(filePath);
 				var session = JsonSerializer.Deserialize<SavedDesktopSession>(text);
