@@ -81,7 +81,7 @@ public static class DeepLink
     /// <summary>Skrypt przejścia na adres ObdeTro: na tej samej stronie przez nawigację Blazora, w przeciwnym razie pełnym ładowaniem; null dla adresu spoza serwera.</summary>
     public static string? NavigateScript(string url)
     {
-        var baza = ((ReadOnlySpan<char>)AppConfig.ServerBaseUrl).TrimEnd('/').ToString();
+        var baza = AppConfig.ServerBaseUrl.TrimEnd('/');
         if (!url.StartsWith(baza, StringComparison.Ordinal) || !IsLocalUrl(url.Substring(baza.Length)))
             return null;
         var rozdzielnikSchematu = baza.IndexOf("://", StringComparison.Ordinal);

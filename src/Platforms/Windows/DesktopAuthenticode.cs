@@ -135,7 +135,7 @@ internal static class DesktopAuthenticode
             if (type != "2.5.4.10" && type != "2.5.4.3") continue;
             // A repeated organisation or common name is accepted only if it carries the same exact
             // value.
-            if (item.GetSingleElementValue() != "WelviRo Sp. z o. o.") return false;
+            if (item.GetSingleElementValue() != DesktopUpdater.Publisher) return false;
             if (type == "2.5.4.10") organization = true; else commonName = true;
         }
         return organization && commonName;

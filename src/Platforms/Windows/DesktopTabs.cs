@@ -339,10 +339,9 @@ internal sealed class DesktopTabs : IDisposable
     {
         if (started || disposed) return;
         started = true;
-        var stored = initial;
         // Only trusted, non-authentication addresses are restored, at most MaximumTabs of them.
         // Because this filter can shift positions, the saved index is clamped.
-        var tabsToOpen = stored.Tabs
+        var tabsToOpen = initial.Tabs
             .Where(t => DesktopLinkRules.IsTrustedOrigin(t.Address) &&
                 !DesktopLinkRules.IsAuthenticationBoundary(t.Address))
             .Take(MaximumTabs)
@@ -358,7 +357,7 @@ internal sealed class DesktopTabs : IDisposable
         foreach (var tab in tabsToOpen)
             Add(tab.Address, false, tab.Title);
         // A saved index of 7 with 3 restored tabs selects index 2.
-        var selectedIndex = Math.Clamp(stored.Selected, 0, tabsToOpen.Count - 1);
+        var selectedIndex = Math.Clamp(initial.Selected, 0, tabsToOpen.Count - 1);
         strip.SelectedItem = Ordered[selectedIndex].Item;
         if (pendingAddress != null)
             NavigateActive(pendingAddress);
