@@ -378,18 +378,18 @@ internal sealed class DesktopSettings : IDisposable
                     available = newer;
                     if (outcome is DesktopUpdateOutcome.Ready)
                     {
-                         readyVersion = newer.Version;
-                         phase = UpdatePhase.Ready;
-                         Refresh();
-                         NotifyReady(newer.Version);
-                     }
-                     else
-                     {
-                         readyVersion = null;
-                         // Any outcome other than Ready or Failed is treated as needing a manual
-                         // install.
-                         phase = outcome is DesktopUpdateOutcome.Failed ? UpdatePhase.Failed : UpdatePhase.Manual;
-                         Refresh();
+                        readyVersion = newer.Version;
+                        phase = UpdatePhase.Ready;
+                        Refresh();
+                        NotifyReady(newer.Version);
+                    }
+                    else
+                    {
+                        readyVersion = null;
+                        // Any outcome other than Ready or Failed is treated as needing a manual
+                        // install.
+                        phase = outcome is DesktopUpdateOutcome.Failed ? UpdatePhase.Failed : UpdatePhase.Manual;
+                        Refresh();
                         NotifyManual(newer.Version);
                     }
                 });
